@@ -532,7 +532,7 @@ namespace Crestron.UtsSlaveMgr
             // minus ID_HEADER_LEN as the length, so the payload is the 2-byte type, slave byte,
             // request byte and 4-byte zero length, 8 bytes in all.
             iIndex += 5;
-            DH.PackInt16(buf, ref iIndex, (int)IpcMsgType.RequestSlaveUpdate);
+            DH.PackInt16(buf, ref iIndex, (int)IpcMsgType.SlaveUpdateRequest);
             DH.PackByte(buf, ref iIndex, (byte)iSrcId);
             DH.PackByte(buf, ref iIndex, (byte)SlaveRequest.Update);
             DH.PackInt32(buf, ref iIndex, 0);
@@ -544,6 +544,25 @@ namespace Crestron.UtsSlaveMgr
         }
         internal void OnEndofUpdateSlave(int iPort)
         {
+            try
+            {
+                if (m_ipcFirmware != null)
+                {
+                    var buf = new byte[256];
+                    int iIndex = IpcConst.ID_HEADER_LEN;
+                    DH.PackInt16(buf, ref iIndex, (int)IpcMsgType.SlaveUpdateRequest);
+                    DH.PackByte(buf, ref iIndex, 0);
+                    DH.PackByte(buf, ref iIndex, (byte)SlaveRequest.EndOfUpdate);
+                    DH.PackInt32(buf, ref iIndex, 4);
+                    DH.PackInt32(buf, ref iIndex, iPort);
+                    m_ipcFirmware.SendData(buf, iIndex - IpcConst.ID_HEADER_LEN, IpcConst.CPORT_MANAGER_PORT);
+                    DbgTrace.TraceAlways("OnEndofUpdateSlave, port={0}", iPort);
+                }
+            }
+            catch (Exception ex)
+            {
+                DbgTrace.TraceError("Exception - OnEndofUpdateSlave, err={0}", ex.Message);
+            }
         }
         /// <summary>
         /// Signals are dropped silently while no firmware is connected. A non-null slots list

@@ -5,9 +5,6 @@ using Crestron.Net.Utils;
 
 using Microsoft.Lync.Model;
 using Microsoft.Lync.Model.Conversation;
-using Microsoft.Lync.Model.Group;
-using Crestron.Net.Packets;
-using Crestron.Net.Sockets;
 
 namespace Crestron.UtsSlaveMgr
 {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 using Crestron.Net.Socket;
 using Crestron.Net.Utils;
-using Crestron.UtsTcpCommon;
 
 #endregion
 

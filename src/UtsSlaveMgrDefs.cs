@@ -4,6 +4,13 @@ namespace Crestron.UtsSlaveMgr {
     }
 
     /// <summary>
+    /// Digital joins the calibration window sends to the touch panel.
+    /// </summary>
+    public static class TSVBooleanSignal {
+        public const int TPCALIBBEGIN = 17222;   // raised by RequestCalibration to start calibration
+    }
+
+    /// <summary>
     /// Values are not contiguous, so each member carries its own explicit number; reordering or
     /// inserting members leaves the numbers unchanged.
     /// </summary>
@@ -32,7 +39,13 @@ namespace Crestron.UtsSlaveMgr {
         CCSTx = 54,
         VMK = 55,
         FITC = 56,
-        RigelDock = 59
+        RigelDock = 59,
+        SCPcToPlasma = 60,
+        ScPlasmaToDisplay = 61,
+        SwitcherConsole = 62,
+        UCComponent = 63,
+        SharedCommandArea = 64,
+        Serial_calibration = 65
     }
 
 

@@ -229,6 +229,15 @@ namespace Crestron.UtsSlaveMgr
     }
 
     /// <summary>
+    /// Request byte of a SlaveUpdateRequest message
+    /// </summary>
+    enum SlaveRequest
+    {
+        Update = 1,
+        EndOfUpdate = 2
+    }
+
+    /// <summary>
     /// Join type
     /// </summary>
     enum JoinType
