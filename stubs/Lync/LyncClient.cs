@@ -12,8 +12,8 @@
 //                                        "AVModality" prefix, e.g. av.AudioRenderVolume=30000
 //   video.State=SendReceive              the outgoing video channel's ChannelState
 //   appShare.State, contentShare.State   the sharing modalities' ModalityState
-// Reading State polls the file: a key whose value changed since the last read is applied and
-// raises the event the client would raise. The program's requests (BeginSetProperty,
+// Reading State polls the file: a key whose value changed since the last read (all keys at the
+// first read) is applied and raises the event the client would raise. The program's requests (BeginSetProperty,
 // BeginSetMute, BeginPause, BeginResume) change the call and raise the change events.
 using System;
 using System.Collections.Generic;
@@ -160,7 +160,6 @@ namespace Microsoft.Lync.Model
             ConversationManager = new ConversationManager();
             DeviceManager = new DeviceManager();
             Self = new Self { Contact = new Contact("") };
-            Poll();
         }
 
         /// <summary>
