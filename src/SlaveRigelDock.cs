@@ -258,8 +258,13 @@ namespace Crestron.UtsSlaveMgr
                     DbgTrace.TraceAlways("**RigelDock: Firmware Join {0} Translated to, join={1}, slot={2}, value={3}, Sending",
                         iJoin, iTransJoin, iTransSlot, iValue);
 
-                    // On translation Start a new message with the traslated join and send it
-                    base.SendDigital((byte)iTransSlot, iTransJoin, iValue);
+                    // On translation Start a new message with the traslated join and send it. A
+                    // slot 0 join goes out unslotted through the base, not back through this
+                    // override, which would translate it again without end.
+                    if (iTransSlot != 0)
+                        base.SendDigital((byte)iTransSlot, iTransJoin, iValue);
+                    else
+                        base.SendDigital(iTransJoin, iValue);
                 }
             }
             catch (Exception ex)

@@ -89,6 +89,17 @@ namespace UtsSlaveMgr.Tests
             Assert.True(SpinWait.SpinUntil(() => Ipc.GetSlave(type) != null, 5000), "slave not created: " + type);
         }
 
+        /// <summary>
+        /// Connects a part to a slave's port and waits until the slave has taken its connect; the
+        /// IP ID should be one no other test uses.
+        /// </summary>
+        public Part Connect(int port, int ipid)
+        {
+            var part = new Part(port, ipid);
+            Fw.WaitLog(string.Format("OnConnect, ipid={0}, host=127.0.0.1, port={1}", ipid, port));
+            return part;
+        }
+
         public void Dispose()
         {
             Window.Invoke(new Action(Window.Close));
