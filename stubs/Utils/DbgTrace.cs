@@ -81,8 +81,13 @@ namespace Crestron.Net.Utils
                 {
                     return;
                 }
-                File.AppendAllText(s_strLogFile, string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1} {2}{3}",
-                    DateTime.Now, strLevel, strText, Environment.NewLine));
+                // Readers of the log (tail, tests) may hold it open, so it is shared for both.
+                using (var stream = new FileStream(s_strLogFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                using (var writer = new StreamWriter(stream))
+                {
+                    writer.Write(string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1} {2}{3}",
+                        DateTime.Now, strLevel, strText, Environment.NewLine));
+                }
             }
         }
     }

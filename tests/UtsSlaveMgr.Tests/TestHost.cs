@@ -119,7 +119,15 @@ namespace UtsSlaveMgr.Tests
         protected void Connect(int port)
         {
             Client = new TcpClient("127.0.0.1", port) { NoDelay = true };
-            Stream = Client.GetStream();
+            Start(Client.GetStream());
+        }
+
+        /// <summary>
+        /// Reads the stream's messages into the lines until it closes, then adds "disconnected".
+        /// </summary>
+        protected void Start(Stream stream)
+        {
+            Stream = stream;
             new Thread(() =>
             {
                 try
@@ -127,17 +135,23 @@ namespace UtsSlaveMgr.Tests
                     string line;
                     while ((line = ReadLine()) != null)
                     {
-                        lock (m_lines)
-                        {
-                            m_lines.Add(line);
-                            Monitor.PulseAll(m_lines);
-                        }
+                        Add(line);
                     }
                 }
                 catch (Exception)
                 {
                 }
+                Add("disconnected");
             }) { IsBackground = true }.Start();
+        }
+
+        protected void Add(string line)
+        {
+            lock (m_lines)
+            {
+                m_lines.Add(line);
+                Monitor.PulseAll(m_lines);
+            }
         }
 
         /// <summary>
@@ -197,7 +211,7 @@ namespace UtsSlaveMgr.Tests
             Assert.True(SpinWait.SpinUntil(() => App.LogText().Contains(text), ms), "not in the log: " + text);
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Client.Close();
         }
@@ -280,6 +294,10 @@ namespace UtsSlaveMgr.Tests
     /// </summary>
     public class Part : LineClient
     {
+        protected Part()
+        {
+        }
+
         public Part(int port, int ipid)
         {
             Connect(port);
@@ -314,6 +332,79 @@ namespace UtsSlaveMgr.Tests
         public void Serial(int join, string text, params byte[] slots)
         {
             Send(CipWire.JOIN, CipWire.Join(CnsMsgType.eSerial, join, -1, text, slots));
+        }
+    }
+}
+
+namespace UtsSlaveMgr.Tests
+{
+    /// <summary>
+    /// The cloud room-management server on a port of 127.0.0.1: it speaks CIP as a part does, to
+    /// the last connection it accepted, and adds "connected" for each connection.
+    /// </summary>
+    public class Cloud : Part
+    {
+        private readonly TcpListener m_listener;
+
+        public Cloud(int port)
+        {
+            m_listener = new TcpListener(System.Net.IPAddress.Loopback, port);
+            m_listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        Client = m_listener.AcceptTcpClient();
+                        Start(Client.GetStream());
+                        Add("connected");
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public override void Dispose()
+        {
+            m_listener.Stop();
+            if (Client != null)
+            {
+                Client.Close();
+            }
+        }
+    }
+
+    /// <summary>
+    /// The cloud registration service that stubs/settings/fitc.ini names (port 49500): answers
+    /// every request with Answer, in FITCUtil's format.
+    /// </summary>
+    public static class Registration
+    {
+        public static volatile string Answer = "";
+        private static System.Net.HttpListener s_listener;
+
+        public static void Start()
+        {
+            if (s_listener != null)
+            {
+                return;
+            }
+            s_listener = new System.Net.HttpListener();
+            s_listener.Prefixes.Add("http://127.0.0.1:49500/");
+            s_listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    var context = s_listener.GetContext();
+                    byte[] body = System.Text.Encoding.UTF8.GetBytes(Answer);
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
         }
     }
 }
