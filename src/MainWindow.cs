@@ -783,7 +783,7 @@ namespace Crestron.UtsSlaveMgr
                 SlaveServerBase slvBase = m_ipcServer.GetSlave(SlaveType.Lync);
                 if (slvBase != null)
                 {
-                    slvBase.SendDigital(18529, 1);
+                    slvBase.SendDigital((int)Digital.HDCS_Lync_AV_OutgoingVideo_Enabled, 1);
                 }
             }
             catch (Exception e1)
@@ -799,7 +799,7 @@ namespace Crestron.UtsSlaveMgr
                 SlaveServerBase slvBase = m_ipcServer.GetSlave(SlaveType.Lync);
                 if (slvBase != null)
                 {
-                    slvBase.SendDigital(18530, 1);
+                    slvBase.SendDigital((int)Digital.HDCS_Lync_AV_OutgoingVideo_Disabled, 1);
                 }
             }
             catch (Exception e1)

@@ -444,7 +444,9 @@ namespace Crestron.UtsSlaveMgr
             try
             {
                 TsvWndMsgDelegate d = this.Hide;/// Hide the calibration window.
-                this.Invoke(d);
+                // Posted, not sent: callers hold m_objSync, which OnPaint takes on the UI thread,
+                // so waiting here for the UI thread could deadlock.
+                this.BeginInvoke(d);
             }
             catch (Exception ee)
             {

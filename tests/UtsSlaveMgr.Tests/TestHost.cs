@@ -29,7 +29,7 @@ namespace UtsSlaveMgr.Tests
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "UtsSlaveMgrTests-" + Guid.NewGuid().ToString("N"));
         public MainWindow Window;
         public Firmware Fw;
-        private readonly Thread m_ui;
+        private Thread m_ui;
 
         public App()
         {
@@ -41,6 +41,14 @@ namespace UtsSlaveMgr.Tests
             Environment.SetEnvironmentVariable("CRESTRON_SETTINGS", Path.Combine(Dir, "settings"));
             Environment.SetEnvironmentVariable("CRESTRON_LOGS", Path.Combine(Dir, "logs"));
             Environment.SetEnvironmentVariable("LYNC_CLIENT", Path.Combine(Dir, "lync-client.txt"));
+            Start();
+        }
+
+        /// <summary>
+        /// Opens the main window and connects the test's firmware.
+        /// </summary>
+        public void Start()
+        {
             var shown = new ManualResetEvent(false);
             m_ui = new Thread(() =>
             {
@@ -52,7 +60,32 @@ namespace UtsSlaveMgr.Tests
             m_ui.Start();
             Assert.True(shown.WaitOne(30000), "main window did not show");
             Fw = new Firmware();
-            Fw.WaitLog("Connected by firmware");
+            Assert.True(SpinWait.SpinUntil(() => Ipc.FirmwareConnected(), 5000), "firmware not connected");
+        }
+
+        /// <summary>
+        /// Closes the main window, as its user does, and waits for its message loop to end.
+        /// </summary>
+        public void Close()
+        {
+            Window.Invoke(new Action(Window.Close));
+            m_ui.Join(10000);
+        }
+
+        /// <summary>
+        /// Runs the action on the main window's UI thread.
+        /// </summary>
+        public void OnUi(Action action)
+        {
+            Window.Invoke(action);
+        }
+
+        /// <summary>
+        /// One of the main window's controls.
+        /// </summary>
+        public T Control<T>(string name)
+        {
+            return (T)typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Window);
         }
 
         public IpcServer Ipc
@@ -102,8 +135,7 @@ namespace UtsSlaveMgr.Tests
 
         public void Dispose()
         {
-            Window.Invoke(new Action(Window.Close));
-            m_ui.Join(10000);
+            Close();
         }
     }
 
@@ -116,9 +148,27 @@ namespace UtsSlaveMgr.Tests
         protected TcpClient Client;
         protected Stream Stream;
 
+        /// <summary>
+        /// Connects, trying again for a while when the port does not listen yet (a slave listens
+        /// only once its Initialize runs).
+        /// </summary>
         protected void Connect(int port)
         {
-            Client = new TcpClient("127.0.0.1", port) { NoDelay = true };
+            for (int i = 0; Client == null; i++)
+            {
+                try
+                {
+                    Client = new TcpClient("127.0.0.1", port) { NoDelay = true };
+                }
+                catch (SocketException)
+                {
+                    if (i == 50)
+                    {
+                        throw;
+                    }
+                    Thread.Sleep(100);
+                }
+            }
             Start(Client.GetStream());
         }
 
