@@ -214,13 +214,13 @@ namespace Microsoft.Lync.Model
                     var last = m_last;
                     m_last = now;
                     Func<string, bool> changed = key => !Values(now, key).SequenceEqual(Values(last, key));
+                    Self.Contact.Set(ContactInformationType.DisplayName, Value(now, "User"));
+                    Self.Contact.Set(ContactInformationType.Availability, Value(now, "Presence"));
+                    DeviceManager.Set(Value(now, "AudioDevice"), Value(now, "VideoDevice"));
                     if (changed("State"))
                     {
                         SetState((ClientState)Enum.Parse(typeof(ClientState), Value(now, "State") ?? "SignedOut"));
                     }
-                    Self.Contact.Set(ContactInformationType.DisplayName, Value(now, "User"));
-                    Self.Contact.Set(ContactInformationType.Availability, Value(now, "Presence"));
-                    DeviceManager.Set(Value(now, "AudioDevice"), Value(now, "VideoDevice"));
 
                     Conv conv = ConversationManager.Conversations.FirstOrDefault();
                     bool bHasCall = Value(now, "call.State") != null;
