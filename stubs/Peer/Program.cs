@@ -131,12 +131,12 @@ namespace Peer
                 try
                 {
                     var header = new byte[IpcConst.ID_HEADER_LEN];
-                    while (ReadExactly(stream, header))
+                    while (CipWire.ReadExactly(stream, header))
                     {
                         int i = 1;
                         DH.ReadUInt16(header, ref i);
                         var frame = new byte[DH.ReadUInt16(header, ref i)];
-                        if (!ReadExactly(stream, frame))
+                        if (!CipWire.ReadExactly(stream, frame))
                         {
                             break;
                         }
@@ -206,21 +206,6 @@ namespace Peer
                 DH.PackInt32(payload, ref i, iValue.Value);
             }
             return IpcConst.Frame(IpcConst.CMD, 0, payload);
-        }
-
-        static bool ReadExactly(Stream stream, byte[] buf)
-        {
-            int iRead = 0;
-            while (iRead < buf.Length)
-            {
-                int n = stream.Read(buf, iRead, buf.Length - iRead);
-                if (n <= 0)
-                {
-                    return false;
-                }
-                iRead += n;
-            }
-            return true;
         }
 
         #endregion

@@ -147,7 +147,10 @@ namespace Crestron.Net.Socket
             return ReadExactly(stream, payload);
         }
 
-        private static bool ReadExactly(Stream stream, byte[] buf)
+        /// <summary>
+        /// Fills the buffer from the stream; false when the connection closes first.
+        /// </summary>
+        public static bool ReadExactly(Stream stream, byte[] buf)
         {
             int iRead = 0;
             while (iRead < buf.Length)

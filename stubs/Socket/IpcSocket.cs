@@ -47,7 +47,7 @@ namespace Crestron.Net.Socket
         public const int QUEUE_MSG_HEADER_LEN = 8;
         public const int CPORT_MANAGER_PORT = 1;
 
-        // Message types that the IPC socket itself writes.
+        // Message types of IPC frames.
         public const ushort GENERIC_DIGITAL = 0x21;
         public const ushort GENERIC_ANALOG = 0x22;
         public const ushort CMD = 0x3B;

@@ -280,27 +280,13 @@ namespace UtsSlaveMgr.Tests
         protected override string ReadLine()
         {
             var header = new byte[IpcConst.ID_HEADER_LEN];
-            if (!Read(header))
+            if (!CipWire.ReadExactly(Stream, header))
             {
                 return null;
             }
             int i = 3;
             var frame = new byte[DH.ReadUInt16(header, ref i)];
-            return Read(frame) ? IpcConst.Describe(frame) : null;
-        }
-
-        private bool Read(byte[] buf)
-        {
-            for (int i = 0; i < buf.Length;)
-            {
-                int n = Stream.Read(buf, i, buf.Length - i);
-                if (n <= 0)
-                {
-                    return false;
-                }
-                i += n;
-            }
-            return true;
+            return CipWire.ReadExactly(Stream, frame) ? IpcConst.Describe(frame) : null;
         }
 
         public void Send(ushort type, SlaveType target, byte[] payload)
