@@ -131,6 +131,24 @@ namespace Crestron.Net.Socket
         }
 
         /// <summary>
+        /// Writes a frame to a connection, if there is one; a failure is logged, not thrown.
+        /// </summary>
+        internal static void Send(Stream stream, byte type, byte[] payload, string strWho)
+        {
+            if (stream != null)
+            {
+                try
+                {
+                    Write(stream, type, payload);
+                }
+                catch (Exception e)
+                {
+                    DbgTrace.TraceError("{0} - send failed, err={1}", strWho, e.Message);
+                }
+            }
+        }
+
+        /// <summary>
         /// Reads one frame; false when the connection has closed.
         /// </summary>
         public static bool Read(Stream stream, out byte type, out byte[] payload)
@@ -390,18 +408,7 @@ namespace Crestron.Net.Socket
 
         private void Send(byte type, byte[] payload)
         {
-            Stream stream = m_stream;
-            if (stream != null)
-            {
-                try
-                {
-                    CipWire.Write(stream, type, payload);
-                }
-                catch (Exception e)
-                {
-                    DbgTrace.TraceError("CnTcpCipServer - send failed, err={0}", e.Message);
-                }
-            }
+            CipWire.Send(m_stream, type, payload, "CnTcpCipServer");
         }
 
         public void SendClearAll(int iIpId, string strHost)

@@ -173,18 +173,7 @@ namespace Crestron.Net.Socket
 
         private void Send(byte type, byte[] payload)
         {
-            Stream stream = m_stream;
-            if (stream != null)
-            {
-                try
-                {
-                    CipWire.Write(stream, type, payload);
-                }
-                catch (Exception e)
-                {
-                    DbgTrace.TraceError("CnTcpClientCipSocket - send failed, err={0}", e.Message);
-                }
-            }
+            CipWire.Send(m_stream, type, payload, "CnTcpClientCipSocket");
         }
 
         public void SendClearAll()
