@@ -15,10 +15,14 @@
 // Reading State polls the file: a key whose value changed since the last read (all keys at the
 // first read) is applied and raises the event the client would raise. The program's requests (BeginSetProperty,
 // BeginSetMute, BeginPause, BeginResume) change the call and raise the change events.
+// While the client runs, its windows are open in the program as plain empty forms: those captioned
+// "Console Screen Container", "Curtain" and "Background", and the form type
+// CommunicatorMainWindowClass (FindWindow matches a class name by type name).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Microsoft.Lync.Model.Conversation;
 using Microsoft.Lync.Model.Device;
 using Conv = Microsoft.Lync.Model.Conversation.Conversation;
@@ -139,6 +143,13 @@ namespace Microsoft.Lync.Model
         }
     }
 
+    /// <summary>
+    /// The client's main window, found by its class name.
+    /// </summary>
+    public class CommunicatorMainWindowClass : Form
+    {
+    }
+
     public class LyncClient
     {
         private static LyncClient s_client;
@@ -147,6 +158,8 @@ namespace Microsoft.Lync.Model
         private Dictionary<string, List<string>> m_last = new Dictionary<string, List<string>>();
         private ClientState m_state = ClientState.Uninitialized;
         private bool m_bPolling;
+        private readonly List<Form> m_windows = new List<Form>();
+        private Form m_uiForm;
 
         public event EventHandler<ClientStateChangedEventArgs> StateChanged;
 
@@ -178,6 +191,7 @@ namespace Microsoft.Lync.Model
                 {
                     s_client = new LyncClient(strFile);
                 }
+                s_client.ShowWindows();
                 return s_client;
             }
         }
@@ -208,6 +222,7 @@ namespace Microsoft.Lync.Model
                     if (!File.Exists(m_strFile))
                     {
                         SetState(ClientState.Invalid);
+                        CloseWindows();
                         return;
                     }
                     var now = ReadFile(m_strFile);
@@ -247,6 +262,41 @@ namespace Microsoft.Lync.Model
                 finally
                 {
                     m_bPolling = false;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Opens the client's windows, unless they are open, on the UI thread of the program's
+        /// first open form.
+        /// </summary>
+        private void ShowWindows()
+        {
+            lock (m_windows)
+            {
+                Form uiForm = Application.OpenForms.Cast<Form>().FirstOrDefault();
+                if (uiForm == null || (m_windows.Count > 0 && !m_windows.Any(w => w.IsDisposed)))
+                {
+                    return;
+                }
+                m_uiForm = uiForm;
+                m_windows.Clear();
+                m_windows.AddRange(new[] { new Form { Text = "Console Screen Container" }, new CommunicatorMainWindowClass(),
+                    new Form { Text = "Curtain" }, new Form { Text = "Background" } });
+                Form[] windows = m_windows.ToArray();
+                uiForm.BeginInvoke(new Action(() => Array.ForEach(windows, w => w.Show())));
+            }
+        }
+
+        private void CloseWindows()
+        {
+            lock (m_windows)
+            {
+                Form[] windows = m_windows.ToArray();
+                m_windows.Clear();
+                if (windows.Length > 0 && !m_uiForm.IsDisposed)
+                {
+                    m_uiForm.BeginInvoke(new Action(() => Array.ForEach(windows, w => w.Close())));
                 }
             }
         }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Crestron.UtsSlaveMgr;
 using Xunit;
 
@@ -96,6 +97,21 @@ namespace UtsSlaveMgr.Tests
             string[] volumes = m_app.Fw.Lines.Where(l => l.StartsWith("analog from Lync(49) join=18503 ")).ToArray();
             Assert.Equal("analog from Lync(49) join=18503 value=32184", volumes.First());
             Assert.Equal("analog from Lync(49) join=18503 value=-1", volumes.Last());
+        }
+
+        [Fact]
+        public void SlaveMgrHidesAndRestoresTheClientsWindows()
+        {
+            StartClient("Ann Tie", "Available", "Review");
+            m_app.Fw.Expect("serial from Lync(49) join=17905 text=\"Ann Tie\"", Poll);
+            Form[] windows = null;
+            Assert.True(SpinWait.SpinUntil(() => (windows = Application.OpenForms.Cast<Form>()
+                .Where(f => f.Text == "Console Screen Container" || f.GetType().Name == "CommunicatorMainWindowClass").ToArray()).Length == 2, 5000), "windows not shown");
+
+            m_app.Fw.Analog(SlaveType.SlaveMgr, 21633, 0x0100);
+            Assert.True(SpinWait.SpinUntil(() => windows.All(w => !w.Visible), 5000), "windows not hidden");
+            m_app.Fw.Analog(SlaveType.SlaveMgr, 21633, 0x0200);
+            Assert.True(SpinWait.SpinUntil(() => windows.All(w => w.Visible), 5000), "windows not restored");
         }
     }
 }

@@ -73,28 +73,6 @@ namespace UtsSlaveMgr.Tests
         }
 
         [Fact]
-        public void HideAndRestoreCommandsActOnTheWindowWithThatCaption()
-        {
-            Form lync = null;
-            m_app.OnUi(() =>
-            {
-                lync = new Form { Text = "Console Screen Container" };
-                lync.Show();
-            });
-            try
-            {
-                m_app.Fw.Analog(SlaveType.SlaveMgr, 21633, 0x0100);
-                Assert.True(SpinWait.SpinUntil(() => !lync.Visible, 5000), "window not hidden");
-                m_app.Fw.Analog(SlaveType.SlaveMgr, 21633, 0x0200);
-                Assert.True(SpinWait.SpinUntil(() => lync.Visible, 5000), "window not restored");
-            }
-            finally
-            {
-                m_app.OnUi(lync.Close);
-            }
-        }
-
-        [Fact]
         public void SendDigitalFeedsTheJoinToTheFirmwareAndLogsAnEmptyJoin()
         {
             m_app.Create(SlaveType.TSV);
