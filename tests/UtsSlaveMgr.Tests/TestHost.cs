@@ -39,6 +39,7 @@ namespace UtsSlaveMgr.Tests
                 File.Copy(f, Path.Combine(Dir, "settings", Path.GetFileName(f)));
             }
             Environment.SetEnvironmentVariable("CRESTRON_SETTINGS", Path.Combine(Dir, "settings"));
+            Environment.SetEnvironmentVariable("CRESTRON_FIRMWARE", Path.Combine(Dir, "settings"));
             Environment.SetEnvironmentVariable("CRESTRON_LOGS", Path.Combine(Dir, "logs"));
             Environment.SetEnvironmentVariable("LYNC_CLIENT", Path.Combine(Dir, "lync-client.txt"));
             Start();
@@ -68,7 +69,12 @@ namespace UtsSlaveMgr.Tests
         /// </summary>
         public void Close()
         {
-            Window.Invoke(new Action(Window.Close));
+            Window.Invoke(new Action(() =>
+            {
+                // .NET disposes the thread's other forms as its message loop ends; Mono does not.
+                Application.OpenForms.Cast<Form>().Where(f => f != Window).ToList().ForEach(f => f.Dispose());
+                Window.Close();
+            }));
             m_ui.Join(10000);
         }
 
@@ -420,6 +426,7 @@ namespace UtsSlaveMgr.Tests
     public static class Registration
     {
         public static volatile string Answer = "";
+        public static volatile string Request = "";
         private static System.Net.HttpListener s_listener;
 
         public static void Start()
@@ -436,6 +443,7 @@ namespace UtsSlaveMgr.Tests
                 while (true)
                 {
                     var context = s_listener.GetContext();
+                    Request = context.Request.RawUrl;
                     byte[] body = System.Text.Encoding.UTF8.GetBytes(Answer);
                     context.Response.OutputStream.Write(body, 0, body.Length);
                     context.Response.Close();
