@@ -50,6 +50,7 @@ namespace UtsSlaveMgr.Tests
             {
                 m_app.Create(SlaveType.FITC);
                 cloud.Expect("connected", 80000);
+                Assert.Contains("deviceType=UTS&firmware=1.0.0.0&", Registration.Request);
                 string ini = File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("CRESTRON_SETTINGS"), "console.ini"));
                 Assert.Contains("NUMBERofFITC=1", ini);
                 Assert.Contains("GroupURL1=url: 127.0.0.1:49420,NO_SECURE", ini);
