@@ -537,27 +537,27 @@ namespace Crestron.UtsSlaveMgr
         private void DrawTarget1(object sender, EventArgs e)
         {
             // this is point in 13.3 inch monitor.
-            ((SlaveServerTSV)m_ipcServer.GetSlave(SlaveType.TSV)).m_calibWnd.OnNewTarget(160, 100);   
+            ((SlaveServerTSV)m_ipcServer.GetSlave(SlaveType.TSV))?.m_calibWnd.OnNewTarget(160, 100);   
         }
 
         private void EndOK_Click(object sender, EventArgs e)
         {
-            ((SlaveServerTSV)m_ipcServer.GetSlave(SlaveType.TSV)).m_calibWnd.OnCalibSucceeded();
+            ((SlaveServerTSV)m_ipcServer.GetSlave(SlaveType.TSV))?.m_calibWnd.OnCalibSucceeded();
         }
 
         private void EndError_Click(object sender, EventArgs e)
         {
-            ((SlaveServerTSV)m_ipcServer.GetSlave(SlaveType.TSV)).m_calibWnd.OnCalibFailed();
+            ((SlaveServerTSV)m_ipcServer.GetSlave(SlaveType.TSV))?.m_calibWnd.OnCalibFailed();
         }
 
         private void DrawSecondTarget_Click(object sender, EventArgs e)
         {
-            ((SlaveServerTSV)m_ipcServer.GetSlave(SlaveType.TSV)).m_calibWnd.OnNewTarget(1120, 100);   
+            ((SlaveServerTSV)m_ipcServer.GetSlave(SlaveType.TSV))?.m_calibWnd.OnNewTarget(1120, 100);   
         }
 
         private void DrawThirdTarget_Click(object sender, EventArgs e)
         {
-            ((SlaveServerTSV)m_ipcServer.GetSlave(SlaveType.TSV)).m_calibWnd.OnNewTarget(1120, 700);   
+            ((SlaveServerTSV)m_ipcServer.GetSlave(SlaveType.TSV))?.m_calibWnd.OnNewTarget(1120, 700);   
         }
 
         #endregion // end TSV calibration test code.
@@ -565,33 +565,33 @@ namespace Crestron.UtsSlaveMgr
         private void OnMouseDownMute(object sender, System.Windows.Forms.MouseEventArgs e)
         {
             // MouseDown sends 1 and MouseUp sends 0, so the join stays high for as long as the
-            // button is held.
-            m_ipcServer.GetSlave(SlaveType.Lync).SendDigital(27305, 1);
+            // button is held. Without a Lync slave the buttons do nothing.
+            m_ipcServer.GetSlave(SlaveType.Lync)?.SendDigital(27305, 1);
         }
 
         private void OnMouseUpMute(object sender, System.Windows.Forms.MouseEventArgs e)
         {
-            m_ipcServer.GetSlave(SlaveType.Lync).SendDigital(27305, 0);
+            m_ipcServer.GetSlave(SlaveType.Lync)?.SendDigital(27305, 0);
         }
 
         private void OnMouseDownVolUp(object sender, System.Windows.Forms.MouseEventArgs e)
         {
-            m_ipcServer.GetSlave(SlaveType.Lync).SendDigital(27306, 1);
+            m_ipcServer.GetSlave(SlaveType.Lync)?.SendDigital(27306, 1);
         }
 
         private void OnMouseUpVolUp(object sender, System.Windows.Forms.MouseEventArgs e)
         {
-            m_ipcServer.GetSlave(SlaveType.Lync).SendDigital(27306, 0);
+            m_ipcServer.GetSlave(SlaveType.Lync)?.SendDigital(27306, 0);
         }
 
         private void OnMouseDownVolDown(object sender, System.Windows.Forms.MouseEventArgs e)
         {
-            m_ipcServer.GetSlave(SlaveType.Lync).SendDigital(27307, 1);
+            m_ipcServer.GetSlave(SlaveType.Lync)?.SendDigital(27307, 1);
         }
 
         private void OnMouseUpVolDown(object sender, System.Windows.Forms.MouseEventArgs e)
         {
-            m_ipcServer.GetSlave(SlaveType.Lync).SendDigital(27307, 0);
+            m_ipcServer.GetSlave(SlaveType.Lync)?.SendDigital(27307, 0);
         }
 
         /// <summary>
@@ -830,7 +830,6 @@ namespace Crestron.UtsSlaveMgr
                 JoinTest_Target.Items.Add(SlaveType.Lync.ToString());
                 JoinTest_Target.Items.Add(SlaveType.TSV.ToString());
                 JoinTest_Target.Items.Add(SlaveType.CCSTx.ToString());
-                JoinTest_Target.Items.Add(SlaveType.FITC.ToString());
                 
                 // Index 0 selects Firmware as the source and FITC as the target, the first item
                 // added to each list.

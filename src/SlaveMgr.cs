@@ -73,9 +73,10 @@ namespace Crestron.UtsSlaveMgr
 
         private void OnTraceFlagSpecial(short iValue)
         {
-            // Bit 0x400 wins if 0x800 is set too; the chosen state is saved so Initialize loads it
-            // again on the next start.
-            if ((iValue & 0x400) == 0x400)
+            // The standby commands are 0x400 and 0x800 in the command byte (bits 8 and up), so a
+            // window command such as 0x500 leaves the test as it is; the chosen state is saved so
+            // Initialize loads it again on the next start.
+            if ((iValue & 0xFF00) == 0x400)
             {
                 m_mainWindow.EnableStbyTest = true;
                 DbgTrace.TraceAlways("Enable Standby test");
@@ -83,7 +84,7 @@ namespace Crestron.UtsSlaveMgr
                 //Save to file
                 PInvoke.WritePrivateProfileString(Ini_DebugSection, Ini_StandbyTestKey, "1", Ini_File);
             }
-            else if ((iValue & 0x800) == 0x800)
+            else if ((iValue & 0xFF00) == 0x800)
             {
                 m_mainWindow.EnableStbyTest = false;
                 DbgTrace.TraceAlways("Disable Standby test");

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Crestron.Net.Socket;
@@ -58,6 +59,12 @@ namespace UtsSlaveMgr.Tests
                 new SlaveMgr(m_app.Ipc, m_app.Window, SlaveType.SlaveMgr).Initialize();
                 Assert.Equal(enabled, m_app.Window.EnableStbyTest);
             }
+
+            // A window command whose bits include 0x400 leaves the test off.
+            m_app.Fw.Analog(SlaveType.SlaveMgr, 21633, 0x600);
+            m_app.Fw.WaitLog("OnConsoleCmd - trace, ivalue=1536");
+            Assert.False(m_app.Window.EnableStbyTest);
+            Assert.Contains("EnableStandbyTest=0", DebugIni());
         }
 
         private static string DebugIni()
@@ -91,6 +98,20 @@ namespace UtsSlaveMgr.Tests
             Click("Btn_SendDigital");
             m_app.Fw.WaitLog("Exception on Btn_SendDigital_Click");
             Assert.Empty(m_app.Fw.Lines);
+        }
+
+        [Fact]
+        public void MuteVolumeAndCalibrationButtonsDoNothingWithoutTheirSlave()
+        {
+            m_app.Close();
+            m_app.Start();
+            Assert.Null(m_app.Ipc.GetSlave(SlaveType.Lync));
+            foreach (string handler in new[] { "OnMouseDownMute", "OnMouseUpVolUp", "OnMouseDownVolDown" })
+            {
+                m_app.OnUi(() => typeof(MainWindow).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(m_app.Window, new object[] { null, null }));
+            }
+            Click("DrawTarget_1");
+            Click("EndOK");
         }
 
         [Fact]
