@@ -236,9 +236,9 @@ namespace Crestron.UtsSlaveMgr
             //For Slotted Digital Values, set them here before passing it on to the base class to perform the actual send
             try
             {
-                // Only a value of 1 is moved to a slotted join. A 0 for these joins goes to the
-                // unslotted send below with the join unchanged.
-                if (iValue == 1)
+                // Both edges of these joins are moved to their slotted joins, so the board sees
+                // each pulse rise and fall.
+                if (iValue == 1 || iValue == 0)
                 {
                     switch ((Digital)iJoin)
                     {
@@ -315,13 +315,12 @@ namespace Crestron.UtsSlaveMgr
                 switch (nJoin)
                 {
                     case Serial.CCS200_HDMI_1_CEC_Send:
-                        // Uses break rather than return, so the CEC string is sent on the slot and
-                        // then again below on the original join.
+                        // The CEC string goes out on the output's slot only.
                         base.SendSerial(18, 284, str);
-                        break;
+                        return;
                     case Serial.CCS200_HDMI_2_CEC_Send:
                         base.SendSerial(19, 284, str);
-                        break;
+                        return;
                     default:
                         break;
                 }

@@ -43,11 +43,10 @@ namespace UtsSlaveMgr.Tests
                 m_app.Fw.Analog(SlaveType.AVBoard, 19436, 2);
                 m_app.Fw.Serial(SlaveType.AVBoard, 20018, "on");
                 board.Expect("digital join=482 value=1 slots=[19]");
-                board.Expect("digital join=27336 value=0 slots=[]");
+                board.Expect("digital join=482 value=0 slots=[19]");
                 board.Expect("digital join=4 value=1 slots=[7]");
                 board.Expect("analog join=3 value=2 slots=[]");
                 board.Expect("serial join=284 text=\"on\" slots=[18]");
-                board.Expect("serial join=20018 text=\"on\" slots=[]");
             }
         }
 
