@@ -17,6 +17,11 @@ namespace Crestron.UtsSlaveMgr
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                // The timers, font, brushes and string format.
+                Dispose();
+            }
             base.Dispose(disposing);
         }
 

@@ -77,6 +77,16 @@ namespace Crestron.UtsSlaveMgr
                 m_calibTimeoutTimer.Close();
                 m_calibTimeoutTimer = null;
             }
+
+            // Created together in Initialize.
+            if (m_font != null)
+            {
+                m_font.Dispose();
+                m_brushHash.Dispose();
+                m_brushRed.Dispose();
+                m_strFormat.Dispose();
+                m_font = null;
+            }
         }
 
         /// <summary>
@@ -297,6 +307,7 @@ namespace Crestron.UtsSlaveMgr
                         m_calibTimeoutTimer.Stop();
                         m_tsvServer.SendDigital(TSVBooleanSignal.TPCALIBBEGIN, 0);                        
                         PostCalibCleanup();
+                        m_iCalibStat = 0;
                         OnCalibComplete();
                     }
                     else
@@ -455,7 +466,8 @@ namespace Crestron.UtsSlaveMgr
         }
 
         /// <summary>
-        /// Runs on the UI thread. State 2 keeps the failure message on screen until a tap.
+        /// Runs on the UI thread. State 2 keeps the failure message on screen until a tap, so the
+        /// countdown stops.
         /// </summary>
         private void OnPostCalibFailed()
         {
@@ -466,6 +478,7 @@ namespace Crestron.UtsSlaveMgr
                     m_iTargetX = -1;
                     m_iTargetY = -1;
                     m_iCalibStat = 2;
+                    m_calibTimeoutTimer.Stop();
                 }
                 this.Invalidate();
             }
