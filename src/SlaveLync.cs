@@ -74,12 +74,16 @@ namespace Crestron.UtsSlaveMgr
 			base.Dispose(bDisposing);
 			try
 			{
-				// Only the state timer is released here.
 				if (bDisposing && (m_ClientStateTimer != null))
 				{
 					m_ClientStateTimer.Dispose();
 					m_ClientStateTimer.Close();
 					m_ClientStateTimer = null;
+				}
+				if (bDisposing && (m_volTimer != null))
+				{
+					m_volTimer.Dispose();
+					m_volTimer = null;
 				}
 			}
 			catch (Exception ex)
@@ -291,8 +295,8 @@ namespace Crestron.UtsSlaveMgr
 							volume = Math.Max(volume, MIN_VOLUME);
 						}
 
-						// Simulate exponential adjustment
-						m_iVolStep = (int)(m_iVolStep * 1.24);
+						// Simulate exponential adjustment, up to the full range
+						m_iVolStep = Math.Min((int)(m_iVolStep * 1.24), MAX_VOLUME);
 
 						DbgTrace.TraceVerbose("Setting volume: {0}", volume);
 
@@ -572,6 +576,12 @@ namespace Crestron.UtsSlaveMgr
 					// m_LastClientState, which chooses the poll rate and filters duplicate state
 					// events.
 					m_LyncData.ClientState = m_LyncClient.State;
+					// A sign-in that the poll sees before its event re-initialises the
+					// conversation data here, as LyncClient_StateChanged would.
+					if ((m_LyncClient.State == ClientState.SignedIn) && (m_LastClientState != ClientState.SignedIn))
+					{
+						m_LyncData.InitConversationData();
+					}
 					m_LastClientState = m_LyncClient.State;
 
 					// Update any other properties that need to be shared.
@@ -611,8 +621,8 @@ namespace Crestron.UtsSlaveMgr
 		{
 			try
 			{
-				// Events that repeat the last known state, including one already seen by the poll,
-				// are ignored.
+				// Events that repeat the last known state, including one already seen by the poll
+				// (which then re-initialises the conversation data itself), are ignored.
 				if (m_LastClientState != e.NewState)
 				{
 					// Conversation data is re-initialised on each transition into SignedIn.
@@ -1046,6 +1056,8 @@ namespace Crestron.UtsSlaveMgr
 						{
 							// After this, availability changes come through
 							// Self_ContactInformationChanged instead of waiting for the next poll.
+							// Each poll attaches it again, so it is detached first.
+							m_Self.Contact.ContactInformationChanged -= new EventHandler<ContactInformationChangedEventArgs>(Self_ContactInformationChanged);
 							m_Self.Contact.ContactInformationChanged += new EventHandler<ContactInformationChangedEventArgs>(Self_ContactInformationChanged);
 							selfContactName = m_Self.Contact.GetContactInformation(ContactInformationType.DisplayName).ToString();
 							selfPresence = m_Self.Contact.GetContactInformation(ContactInformationType.Availability).ToString();

@@ -76,6 +76,12 @@ namespace UtsSlaveMgr.Tests
             File.WriteAllText(m_file, File.ReadAllText(m_file).Replace("Presence=Do not disturb", "Presence=Out to lunch"));
             m_app.Fw.Expect("serial from Lync(49) join=17904 text=\"Out to lunch\"", Poll);
             m_app.Fw.Expect("analog from Lync(49) join=18512 value=0");
+
+            // Every poll checks the user again; the presence handler stays attached once.
+            SlaveServerBase lync = m_app.Ipc.GetSlave(SlaveType.Lync);
+            var self = (Microsoft.Lync.Model.Self)lync.GetType().GetField("m_Self", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(lync);
+            var handler = (Delegate)typeof(Microsoft.Lync.Model.Contact).GetField("ContactInformationChanged", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(self.Contact);
+            Assert.Single(handler.GetInvocationList());
         }
 
         [Fact]
@@ -92,11 +98,12 @@ namespace UtsSlaveMgr.Tests
             m_app.Fw.Clear();
             m_app.Fw.Digital(SlaveType.Lync, 27306, 1);
             m_app.Fw.Expect("analog from Lync(49) join=18503 value=-1");
-            Thread.Sleep(500);
+            Thread.Sleep(7500);
             m_app.Fw.Digital(SlaveType.Lync, 27306, 0);
             string[] volumes = m_app.Fw.Lines.Where(l => l.StartsWith("analog from Lync(49) join=18503 ")).ToArray();
             Assert.Equal("analog from Lync(49) join=18503 value=32184", volumes.First());
-            Assert.Equal("analog from Lync(49) join=18503 value=-1", volumes.Last());
+            // Held past the step's growth to overflow, the volume stays at full.
+            Assert.Single(volumes, "analog from Lync(49) join=18503 value=-1");
         }
 
         [Fact]
