@@ -126,8 +126,8 @@ namespace Crestron.UtsSlaveMgr
                 const string subKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Crestron Electronics Inc.\UTS\";
                 // A missing value reads as an empty string. Only the exact, case-sensitive value
                 // "G1" counts as secure mode, and any registry error counts as not secure.
-                string value1 = (string)Registry.GetValue(subKey, "Secure Type", "");
-                if (value1 == "G1")
+                string strSecureType = (string)Registry.GetValue(subKey, "Secure Type", "");
+                if (strSecureType == "G1")
                 {
                     bRet = true;
                 }
@@ -152,45 +152,45 @@ namespace Crestron.UtsSlaveMgr
             }
             strPath += @"\console.ini";
 
-            string s1 = IniReadValue("FITC", "Disable", strPath);
+            string strDisable = IniReadValue("FITC", "Disable", strPath);
             // Any non-empty Disable value, even "0", turns FITC off.
-            if (s1.Length > 0)
+            if (strDisable.Length > 0)
             {
                 bRet = true;
             }
             return bRet;
         }
         
-        void ProcessFirmwareRequest(IpcMsgType type, ref int iIndex, SlaveType iFlag, int iDataLen, byte[] data)
+        void ProcessFirmwareRequest(IpcMsgType type, ref int iIndex, SlaveType sType, int iDataLen, byte[] data)
         {
             switch (type)
             {
                 case IpcMsgType.GenericDigital:
-                    SendDigital(data, ref iIndex, iFlag);
+                    SendDigital(data, ref iIndex, sType);
                     break;
                 case IpcMsgType.GenericAnalog:
-                    SendAnalog(data, ref iIndex, iFlag);
+                    SendAnalog(data, ref iIndex, sType);
                     break;
                 case IpcMsgType.Cmd:
                     OnConsoleCmd(data, iDataLen, ref iIndex);
                     break;
                 case IpcMsgType.CreateSlaveServer:
-                    CreateSlaveServer(iFlag);
+                    CreateSlaveServer(sType);
                     break;
                 case IpcMsgType.RequestSlaveCalibrate:
-                    RequestSlaveCalibrate(data, ref iIndex, iFlag);
+                    RequestSlaveCalibrate(data, ref iIndex, sType);
                     break;
                 case IpcMsgType.GenericSerial:
-                    SendSerial(data, ref iIndex, iFlag);
+                    SendSerial(data, ref iIndex, sType);
                     break;
                 case IpcMsgType.Slotted_Digital:
-                    SendDigitalSlotted(data, ref iIndex, iFlag);
+                    SendDigitalSlotted(data, ref iIndex, sType);
                     break;
                 case IpcMsgType.Slotted_Analog:
-                    SendAnalogSlotted(data, ref iIndex, iFlag);
+                    SendAnalogSlotted(data, ref iIndex, sType);
                     break;
                 case IpcMsgType.Slotted_Serial:
-                    SendSerialSlotted(data, ref iIndex, iFlag);
+                    SendSerialSlotted(data, ref iIndex, sType);
                     break;
                 default:
                     break;
@@ -206,7 +206,7 @@ namespace Crestron.UtsSlaveMgr
                 // 2-byte word whose high byte is the target slave type, and a 4-byte payload
                 // length. With fewer than 8 bytes past iIndex, NoPacket is reported so the socket
                 // waits for more data.
-                if (iLimit - iIndex < 8)
+                if (iLimit - iIndex < IpcConst.QUEUE_MSG_HEADER_LEN)
                 {
                     args.ParseResult = ParseResult.NoPacket;
                     return;
@@ -226,14 +226,7 @@ namespace Crestron.UtsSlaveMgr
                 // Only the high byte of wval selects the slave. For example wval 0x0305 targets
                 // slave type 3, and the low byte is ignored here.
                 var sType = (SlaveType)(wval >> 8);
-                if (sType == SlaveType.FusionRV)
-                {
-                    ProcessFirmwareRequest(msgType, ref iIndex, sType, iDataLen, buf);
-                }
-                else
-                {
-                    ProcessFirmwareRequest(msgType, ref iIndex, sType, iDataLen, buf);
-                }
+                ProcessFirmwareRequest(msgType, ref iIndex, sType, iDataLen, buf);
                 // The advance uses the declared header and payload lengths, not how far the
                 // handler actually read. A handler that reads less, or nothing because its slave
                 // is absent, still has its frame skipped exactly. If a handler throws, this line
@@ -309,19 +302,19 @@ namespace Crestron.UtsSlaveMgr
                             slave = new SlaveRigelDock(this, m_mainWnd, SlaveType.RigelDock);
                             break;
                         case SlaveType.FITC:
-                            bool f1 = HaveFITCUrl();
-                            bool f2 = IsSecureMode();
-                            bool fd = IsFusionDisable();
+                            bool bHaveUrl = HaveFITCUrl();
+                            bool bSecureMode = IsSecureMode();
+                            bool bFusionDisabled = IsFusionDisable();
                             // FITC starts only when neither secure mode nor the disable setting is
                             // on. The URL check is only logged and does not block creation.
-                            if (!f2 && !fd)
+                            if (!bSecureMode && !bFusionDisabled)
                             {
                                 slave = new SlaveFITC(this, m_mainWnd, SlaveType.FITC);
                             }
                             else
                             {
                                 DbgTrace.TraceAlways("FITC not started, HaveFITCUrl={0}  IsSecureMode={1} IsFusionDisable {2}",
-                                    f1.ToString(), f2.ToString(), fd.ToString());
+                                    bHaveUrl.ToString(), bSecureMode.ToString(), bFusionDisabled.ToString());
                             }
                             break;
                         case SlaveType.SCPcToPlasma:
@@ -503,8 +496,8 @@ namespace Crestron.UtsSlaveMgr
             }
             strPath += @"\fitc.ini";
 
-            string s1 = IniReadValue("FITC", "URL", strPath);
-            if (s1.Length>0)
+            string strUrl = IniReadValue("FITC", "URL", strPath);
+            if (strUrl.Length>0)
             {
                 bRet = true;
             }
@@ -531,7 +524,7 @@ namespace Crestron.UtsSlaveMgr
             // Five bytes are reserved at the front for the ID header. SendData is given iIndex
             // minus ID_HEADER_LEN as the length, so the payload is the 2-byte type, slave byte,
             // request byte and 4-byte zero length, 8 bytes in all.
-            iIndex += 5;
+            iIndex += IpcConst.ID_HEADER_LEN;
             DH.PackInt16(buf, ref iIndex, (int)IpcMsgType.SlaveUpdateRequest);
             DH.PackByte(buf, ref iIndex, (byte)iSrcId);
             DH.PackByte(buf, ref iIndex, (byte)SlaveRequest.Update);
@@ -666,14 +659,7 @@ namespace Crestron.UtsSlaveMgr
 
         public bool FirmwareConnected()
         {
-            if (m_ipcFirmware != null)
-            {
-                return true;
-            }
-            else
-            {
-                return false;
-            }
+            return m_ipcFirmware != null;
         }
         /// <summary>
         /// Names are appended to the caller's list, and nothing is cleared first.
@@ -692,7 +678,6 @@ namespace Crestron.UtsSlaveMgr
             {
                 DbgTrace.TraceError("Failed to dispose MpTcpServer, err={0}", ex.Message);
             }
-            return;
         }
     }
 }
