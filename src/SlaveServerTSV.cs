@@ -78,9 +78,8 @@ namespace Crestron.UtsSlaveMgr
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                e = e;
             }
         }
 
@@ -136,11 +135,11 @@ namespace Crestron.UtsSlaveMgr
             try
             {
                 // Clear analog
-                SendAnalog(17203, 0);
+                SendAnalog((int)Analog.System_Stdy_To, 0);
 
                 // Trigger clear all
-                SendDigital(17229, (int)1);
-                SendDigital(17229, (int)0);
+                SendDigital((int)Digital.System_Backlight_On, 1);
+                SendDigital((int)Digital.System_Backlight_On, 0);
             }
 
             catch (Exception e)
@@ -166,17 +165,17 @@ namespace Crestron.UtsSlaveMgr
                         m_ipcServer.OnDigitalSlave((Digital)args.CnsMsg.MsgId, (short)args.CnsMsg.IntValue, SlaveType.TSV);
                         // Hardbuttons 2 to 4 are also mirrored to the Lync slave on joins 27305 to
                         // 27307, carrying the same press or release value.
-                        m_ipcServer.GetSlave(SlaveType.Lync).SendDigital(27305, (int)(short)args.CnsMsg.IntValue);                      
+                        m_ipcServer.GetSlave(SlaveType.Lync).SendDigital((int)Digital.System_Hardbutton_2, (short)args.CnsMsg.IntValue);                      
                     break;
 
                     case Digital.System_Hardbutton_3:
                         m_ipcServer.OnDigitalSlave((Digital)args.CnsMsg.MsgId, (short)args.CnsMsg.IntValue, SlaveType.TSV);
-                        m_ipcServer.GetSlave(SlaveType.Lync).SendDigital(27306, (int)(short)args.CnsMsg.IntValue);                        
+                        m_ipcServer.GetSlave(SlaveType.Lync).SendDigital((int)Digital.System_Hardbutton_3, (short)args.CnsMsg.IntValue);                        
                     break;
 
                     case Digital.System_Hardbutton_4:
                         m_ipcServer.OnDigitalSlave((Digital)args.CnsMsg.MsgId, (short)args.CnsMsg.IntValue, SlaveType.TSV);
-                        m_ipcServer.GetSlave(SlaveType.Lync).SendDigital(27307, (int)(short)args.CnsMsg.IntValue);                        
+                        m_ipcServer.GetSlave(SlaveType.Lync).SendDigital((int)Digital.System_Hardbutton_4, (short)args.CnsMsg.IntValue);                        
                     break;
 
                     case Digital.System_Hardbutton_5:
@@ -255,8 +254,7 @@ namespace Crestron.UtsSlaveMgr
         {
             try
             {
-                ushort msgId = (ushort)args.CnsMsg.MsgId;
-                Serial rcvdSerial = (Serial)msgId;
+                Serial rcvdSerial = (Serial)(ushort)args.CnsMsg.MsgId;
 
                 switch (rcvdSerial)
                 {
@@ -266,9 +264,8 @@ namespace Crestron.UtsSlaveMgr
                 }
             }
 
-            catch (Exception e)
+            catch (Exception)
             {
-                e = e;
             }
 
             // This is reached for every serial except a calibration target that parsed without
@@ -283,8 +280,7 @@ namespace Crestron.UtsSlaveMgr
         private void OnCalibTarget(String str)
         {
             // Extract the x, y values from serial string
-            String str1 = str;
-            String[] arrLabel = str1.Split(',');
+            String[] arrLabel = str.Split(',');
             int x = Convert.ToInt32(arrLabel[0]);
             int y = Convert.ToInt32(arrLabel[1]);
 
@@ -326,7 +322,7 @@ namespace Crestron.UtsSlaveMgr
                 m_calibWnd.CalibWndLeft = iLeft;
                 m_calibWnd.CalibWndTop = iTop;
                 m_calibWnd.OnCalibStart();
-                SendDigital(17222, 1);
+                SendDigital((int)Digital.System_Touch_Cal, 1);
                 DbgTrace.TraceVerbose("SendDigital, join={0}", Digital.System_Touch_Cal);
             }
             else // abort calibration
@@ -415,7 +411,7 @@ namespace Crestron.UtsSlaveMgr
                             if (PInvoke.IsWindowVisible(hwnd))
                             {
                                 DbgTrace.TraceVerbose("Hide XPanel Core3ui");
-                                PInvoke.ShowWindow(hwnd, 0u); // SW_HIDE
+                                PInvoke.ShowWindow(hwnd, (uint)PInvoke.ShowWindowStyles.HIDE);
                             }
                             else
                             {
@@ -444,7 +440,7 @@ namespace Crestron.UtsSlaveMgr
             if (join == Analog.CCS200_Panel_Brightness)
             {
                 // Always send TSV
-                base.SendAnalog(17201, iValue);
+                base.SendAnalog((int)Analog.System_LCD_Brt, iValue);
             }
             else
             {
