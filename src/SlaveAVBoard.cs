@@ -64,8 +64,8 @@ namespace Crestron.UtsSlaveMgr
             try
             {
                 // After the base clears state, join 423 is set high on slots 1 and 2.
-                SendDigital(1, 423, 1);
-                SendDigital(2, 423, 1);
+                SendDigital(1, (int)Digital.AV_BOARD_HDCP_Support_Off, 1);
+                SendDigital(2, (int)Digital.AV_BOARD_HDCP_Support_Off, 1);
             }
             catch (Exception err)
             {
@@ -97,21 +97,19 @@ namespace Crestron.UtsSlaveMgr
         {
 			try
             {
-                Digital joinNumber;
-                joinNumber = (Digital)args.CnsMsg.MsgId;
                 switch ((Digital)args.CnsMsg.MsgId)
                 {
                     case Digital.AV_BOARD_Mic_Phantom_Power_On:
                         // Phantom power from any slot other than 7 is ignored here. Slot 7 is also
                         // the slot used when sending phantom power out.
-                        if ((byte)args.CnsMsg.GetSlot(0) == 7)
+                        if ((Slot)args.CnsMsg.GetSlot(0) == Slot.AudioBoard)
                         {
                             DbgTrace.TraceError("AV Board Phantom Power On - Slot:{0} Value:{1}", args.CnsMsg.GetSlot(0), args.CnsMsg.IntValue);
                             m_ipcServer.OnDigitalSlave(Digital.CCS200_Analog_Mic_Phantom_Power_On, (short)args.CnsMsg.IntValue, SlaveType.AVBoard);
                         }
                         break;
                     case Digital.AV_BOARD_Mic_Phantom_Power_Off:
-                        if ((byte)args.CnsMsg.GetSlot(0) == 7)
+                        if ((Slot)args.CnsMsg.GetSlot(0) == Slot.AudioBoard)
                         {
                             DbgTrace.TraceAlways("AV Board Phantom Power Off - Slot:{0} Value:{1}", args.CnsMsg.GetSlot(0), args.CnsMsg.IntValue);
                             m_ipcServer.OnDigitalSlave(Digital.CCS200_Analog_Mic_Phantom_Power_Off, (short)args.CnsMsg.IntValue, SlaveType.AVBoard);
@@ -119,7 +117,7 @@ namespace Crestron.UtsSlaveMgr
                         break;
                     case Digital.AV_BOARD_Setup_Button:
                         // Only a setup button on slot 0 is passed on.
-                        if ((byte)args.CnsMsg.GetSlot(0) == 0)
+                        if ((Slot)args.CnsMsg.GetSlot(0) == Slot.AVBoard)
                         {
                             DbgTrace.TraceAlways("AV Board Setup Button - Slot:{0} Value:{1}", args.CnsMsg.GetSlot(0),
                                 args.CnsMsg.IntValue);
@@ -174,8 +172,6 @@ namespace Crestron.UtsSlaveMgr
         {
 			try
 			{
-				Analog joinNumber;
-				joinNumber = (Analog)args.CnsMsg.MsgId;
 				switch ((Analog)args.CnsMsg.MsgId)
 				{
 					// No handling here; a slot-1 message still takes the generic forward below.
@@ -213,8 +209,6 @@ namespace Crestron.UtsSlaveMgr
         {
 			try
 			{
-				UInt16 joinNumber;
-				joinNumber = (UInt16)args.CnsMsg.MsgId;
 				if ((byte)args.CnsMsg.GetSlot(0) == 1)
 				{
 					List<byte> lSlots;
@@ -245,24 +239,24 @@ namespace Crestron.UtsSlaveMgr
                         case Digital.CCS200_HDMI_1_Output_Enable:
                             // HDMI 1 uses slot 18 and HDMI 2 uses slot 19. Join 482 enables an
                             // output and 483 disables it.
-                            base.SendDigital(18, 482, iValue);
+                            base.SendDigital((byte)Slot.HDMIOutput1, (int)Digital.AV_BOARD_DM_Output_Enabled, iValue);
                             return;
                         case Digital.CCS200_HDMI_1_Output_Disable:
-                            base.SendDigital(18, 483, iValue);
+                            base.SendDigital((byte)Slot.HDMIOutput1, (int)Digital.AV_BOARD_DM_Output_Disabled, iValue);
                             return;
                         case Digital.CCS200_HDMI_2_Output_Enable:
-                            base.SendDigital(19, 482, iValue);
+                            base.SendDigital((byte)Slot.HDMIOutput2, (int)Digital.AV_BOARD_DM_Output_Enabled, iValue);
                             return;
                         case Digital.CCS200_HDMI_2_Output_Disable:
-                            base.SendDigital(19, 483, iValue);
+                            base.SendDigital((byte)Slot.HDMIOutput2, (int)Digital.AV_BOARD_DM_Output_Disabled, iValue);
                             return;
                         case Digital.CCS200_Analog_Mic_Phantom_Power_On:
                             DbgTrace.TraceAlways("Phantom Power On from Firmware");
-                            base.SendDigital(7, 4, iValue);
+                            base.SendDigital((byte)Slot.AudioBoard, (int)Digital.AV_BOARD_Mic_Phantom_Power_On, iValue);
                             return;
                         case Digital.CCS200_Analog_Mic_Phantom_Power_Off:
                             DbgTrace.TraceAlways("Phantom Power Off from Firmware");
-                            base.SendDigital(7, 5, iValue);
+                            base.SendDigital((byte)Slot.AudioBoard, (int)Digital.AV_BOARD_Mic_Phantom_Power_Off, iValue);
                             return;
                         default:
                             break;
@@ -288,10 +282,10 @@ namespace Crestron.UtsSlaveMgr
                 switch ((Analog)iJoin)
                 {
                     case Analog.CCS200_Video_Input_Source:
-                        base.SendAnalog(3, iValue);
+                        base.SendAnalog((int)Analog.AV_BOARD_Video_Source, iValue);
                         return;
                     case Analog.CCS200_Setup_LED_Flash_Rate:
-                        base.SendAnalog(301, iValue);
+                        base.SendAnalog((int)Analog.AV_BOARD_Setup_LED_Flash_Rate, iValue);
                         return;
                     default:
                         break;
@@ -316,10 +310,10 @@ namespace Crestron.UtsSlaveMgr
                 {
                     case Serial.CCS200_HDMI_1_CEC_Send:
                         // The CEC string goes out on the output's slot only.
-                        base.SendSerial(18, 284, str);
+                        base.SendSerial((byte)Slot.HDMIOutput1, 284, str);
                         return;
                     case Serial.CCS200_HDMI_2_CEC_Send:
-                        base.SendSerial(19, 284, str);
+                        base.SendSerial((byte)Slot.HDMIOutput2, 284, str);
                         return;
                     default:
                         break;
@@ -386,13 +380,13 @@ namespace Crestron.UtsSlaveMgr
                 switch (nSourceSlot)
                 {
                     case Slot.DMInput:
-                        m_bDMInputStatus = (nResolution == 0 ? false : true);
+                        m_bDMInputStatus = nResolution != 0;
                         break;
                     case Slot.HDMIInput:
-                        m_bHDMIInputStatus = (nResolution == 0 ? false : true);
+                        m_bHDMIInputStatus = nResolution != 0;
                         break;
                     case Slot.VGAInput:
-                        m_bVGAInputStatus = (nResolution == 0 ? false : true);
+                        m_bVGAInputStatus = nResolution != 0;
                         break;
                     default:
                         break;
