@@ -44,13 +44,12 @@ namespace Crestron.UtsSlaveMgr
             //Turn on/off Std Test Feature
             uint nEnable = PInvoke.GetPrivateProfileInt(Ini_DebugSection, Ini_StandbyTestKey, 0, Ini_File);
             // Only the value 1 turns the test on; any other value, or no key at all, turns it off.
-            m_mainWindow.EnableStbyTest = (nEnable == 1) ? true : false;
+            m_mainWindow.EnableStbyTest = nEnable == 1;
             DbgTrace.TraceVerbose("Enable Standby test = {0}", nEnable);
         }
 
         public override void SendDigital(int iJoin, int iValue)
         {
-            Digital dig = (Digital)iJoin;
         }
 
         public override void SendAnalog(int iJoin, int iValue)
@@ -107,9 +106,8 @@ namespace Crestron.UtsSlaveMgr
                         {
                             PInvoke.RECT rect = new PInvoke.RECT();
                             PInvoke.GetWindowRect(hWnd, out rect);
-                            // Show command 0 hides the window; restoring uses SHOWNOACTIVATE so
-                            // the window does not take focus.
-                            PInvoke.ShowWindow(hWnd, 0);
+                            // Restoring uses SHOWNOACTIVATE so the window does not take focus.
+                            PInvoke.ShowWindow(hWnd, (uint)PInvoke.ShowWindowStyles.HIDE);
                             DbgTrace.TraceInformation("Hide Lync window, l={0}, t={1}, r={2}, b={3}", rect.x1, rect.y1, rect.x2, rect.y2);
                         }
 
@@ -117,7 +115,7 @@ namespace Crestron.UtsSlaveMgr
                         IntPtr hWndAlert = PInvoke.FindWindow("CommunicatorMainWindowClass", null);
                         if (hWndAlert != IntPtr.Zero)
                         {
-                            PInvoke.ShowWindow(hWndAlert, 0);
+                            PInvoke.ShowWindow(hWndAlert, (uint)PInvoke.ShowWindowStyles.HIDE);
                         }
                     }
                     break;
@@ -147,7 +145,7 @@ namespace Crestron.UtsSlaveMgr
                         IntPtr hWnd = PInvoke.FindWindow(null, "Curtain");
                         if (hWnd != IntPtr.Zero)
                         {
-                            PInvoke.ShowWindow(hWnd, 0);
+                            PInvoke.ShowWindow(hWnd, (uint)PInvoke.ShowWindowStyles.HIDE);
                         }
                     }
                     break;
@@ -166,7 +164,7 @@ namespace Crestron.UtsSlaveMgr
                         IntPtr hWnd = PInvoke.FindWindow(null, "Background");
                         if (hWnd != IntPtr.Zero)
                         {
-                            PInvoke.ShowWindow(hWnd, 0);
+                            PInvoke.ShowWindow(hWnd, (uint)PInvoke.ShowWindowStyles.HIDE);
                         }
                     }
                     break;
