@@ -177,7 +177,7 @@ namespace Crestron.UtsSlaveMgr
                 m_ipcServer.Initialize(this);
 
                 // raise USM start event.
-                RaiseUSMEvent("UtsSlaveMgrStartEvent");
+                RaiseUSMEvent(USMDef.StartEvent);
 
                 // setup power chage.
                 m_hPowerRegHandle = PInvoke.RegisterPowerSettingNotification(this.Handle,
@@ -301,7 +301,7 @@ namespace Crestron.UtsSlaveMgr
             catch (Exception e)
             {
                 // Logged to the console, unlike the other failures, which go to DbgTrace.
-                Console.WriteLine("Failed to dispose join-mk mgr, err={0}", e.Message.ToString());
+                Console.WriteLine("Failed to dispose join-mk mgr, err={0}", e.Message);
             }
         }
 
@@ -364,26 +364,26 @@ namespace Crestron.UtsSlaveMgr
 
                             // send message to TSV.
                             DbgTrace.TraceVerbose("Send to TSV, j={0}, v={1}", 
-                                17230, 1);
+                                (int)Digital.System_Backlight_Off, 1);
                             // Each join is sent as 1 then 0, a pulse that leaves the join low.
-                            // Monitor off uses 17230 and monitor on uses 17229.
+                            // Monitor off uses backlight off and monitor on uses backlight on.
                             DbgTrace.TraceVerbose("Send to TSV, j={0}, v={1}", 
-                                17230, 0);
-                            SlaveServerBase slvSrvTsv = m_ipcServer.GetSlave(SlaveType.TSV);
+                                (int)Digital.System_Backlight_Off, 0);
+                            SlaveServerBase slave = m_ipcServer.GetSlave(SlaveType.TSV);
                             // GetSlave returns null when that slave is not connected, and the
                             // slave is then skipped.
-                            if (slvSrvTsv != null)
+                            if (slave != null)
                             {
-                                m_ipcServer.GetSlave(SlaveType.TSV).SendDigital(17230, 1);
-                                m_ipcServer.GetSlave(SlaveType.TSV).SendDigital(17230, 0);
+                                m_ipcServer.GetSlave(SlaveType.TSV).SendDigital((int)Digital.System_Backlight_Off, 1);
+                                m_ipcServer.GetSlave(SlaveType.TSV).SendDigital((int)Digital.System_Backlight_Off, 0);
                             }
 
                             // send message to CCS.
-                            slvSrvTsv = m_ipcServer.GetSlave(SlaveType.CCSTx);
-                            if (slvSrvTsv != null)
+                            slave = m_ipcServer.GetSlave(SlaveType.CCSTx);
+                            if (slave != null)
                             {
-                                m_ipcServer.GetSlave(SlaveType.CCSTx).SendDigital(17230, 1);
-                                m_ipcServer.GetSlave(SlaveType.CCSTx).SendDigital(17230, 0);
+                                m_ipcServer.GetSlave(SlaveType.CCSTx).SendDigital((int)Digital.System_Backlight_Off, 1);
+                                m_ipcServer.GetSlave(SlaveType.CCSTx).SendDigital((int)Digital.System_Backlight_Off, 0);
                             }
 
                             // notify sink of system enter standby.
@@ -403,23 +403,23 @@ namespace Crestron.UtsSlaveMgr
 
                             // send exit standby message to TSV.
                             DbgTrace.TraceVerbose("Send to TSV, j={0}, v={1}", 
-                                17229, 1);
+                                (int)Digital.System_Backlight_On, 1);
                             DbgTrace.TraceVerbose("Send to TSV, j={0}, v={1}", 
-                                17229, 0);
-                            SlaveServerBase slvSrvTsv = m_ipcServer.GetSlave(SlaveType.TSV);
-                            if (slvSrvTsv != null)
+                                (int)Digital.System_Backlight_On, 0);
+                            SlaveServerBase slave = m_ipcServer.GetSlave(SlaveType.TSV);
+                            if (slave != null)
                             {
-                                // Same 1-then-0 pulse as for power off, on join 17229.
-                                slvSrvTsv.SendDigital(17229, 1);
-                                slvSrvTsv.SendDigital(17229, 0);
+                                // Same 1-then-0 pulse as for power off, on backlight on.
+                                slave.SendDigital((int)Digital.System_Backlight_On, 1);
+                                slave.SendDigital((int)Digital.System_Backlight_On, 0);
                             }
 
                             // send exit standby message to CCS.
-                            slvSrvTsv = m_ipcServer.GetSlave(SlaveType.CCSTx);
-                            if (slvSrvTsv != null)
+                            slave = m_ipcServer.GetSlave(SlaveType.CCSTx);
+                            if (slave != null)
                             {
-                                m_ipcServer.GetSlave(SlaveType.CCSTx).SendDigital(17229, 1);
-                                m_ipcServer.GetSlave(SlaveType.CCSTx).SendDigital(17229, 0);
+                                m_ipcServer.GetSlave(SlaveType.CCSTx).SendDigital((int)Digital.System_Backlight_On, 1);
+                                m_ipcServer.GetSlave(SlaveType.CCSTx).SendDigital((int)Digital.System_Backlight_On, 0);
                             }
 
                             // notify sink of system exit standby.
@@ -566,32 +566,32 @@ namespace Crestron.UtsSlaveMgr
         {
             // MouseDown sends 1 and MouseUp sends 0, so the join stays high for as long as the
             // button is held. Without a Lync slave the buttons do nothing.
-            m_ipcServer.GetSlave(SlaveType.Lync)?.SendDigital(27305, 1);
+            m_ipcServer.GetSlave(SlaveType.Lync)?.SendDigital((int)Digital.System_Hardbutton_2, 1);
         }
 
         private void OnMouseUpMute(object sender, System.Windows.Forms.MouseEventArgs e)
         {
-            m_ipcServer.GetSlave(SlaveType.Lync)?.SendDigital(27305, 0);
+            m_ipcServer.GetSlave(SlaveType.Lync)?.SendDigital((int)Digital.System_Hardbutton_2, 0);
         }
 
         private void OnMouseDownVolUp(object sender, System.Windows.Forms.MouseEventArgs e)
         {
-            m_ipcServer.GetSlave(SlaveType.Lync)?.SendDigital(27306, 1);
+            m_ipcServer.GetSlave(SlaveType.Lync)?.SendDigital((int)Digital.System_Hardbutton_3, 1);
         }
 
         private void OnMouseUpVolUp(object sender, System.Windows.Forms.MouseEventArgs e)
         {
-            m_ipcServer.GetSlave(SlaveType.Lync)?.SendDigital(27306, 0);
+            m_ipcServer.GetSlave(SlaveType.Lync)?.SendDigital((int)Digital.System_Hardbutton_3, 0);
         }
 
         private void OnMouseDownVolDown(object sender, System.Windows.Forms.MouseEventArgs e)
         {
-            m_ipcServer.GetSlave(SlaveType.Lync)?.SendDigital(27307, 1);
+            m_ipcServer.GetSlave(SlaveType.Lync)?.SendDigital((int)Digital.System_Hardbutton_4, 1);
         }
 
         private void OnMouseUpVolDown(object sender, System.Windows.Forms.MouseEventArgs e)
         {
-            m_ipcServer.GetSlave(SlaveType.Lync)?.SendDigital(27307, 0);
+            m_ipcServer.GetSlave(SlaveType.Lync)?.SendDigital((int)Digital.System_Hardbutton_4, 0);
         }
 
         /// <summary>
@@ -749,9 +749,9 @@ namespace Crestron.UtsSlaveMgr
                 SlaveServerBase slvBase = m_ipcServer.GetSlave(SlaveType.SlaveMgr);
                 if (slvBase != null)
                 {
-                    // Start and stop use the same analog join 21633 and differ only in the value:
+                    // Start and stop use the same trace flag join and differ only in the value:
                     // 1033 starts the test, 2057 stops it.
-                    slvBase.SendAnalog(21633, 1033);
+                    slvBase.SendAnalog((int)Analog.TraceFlag, 1033);
                 }
             }
             catch (Exception e1)
@@ -767,7 +767,7 @@ namespace Crestron.UtsSlaveMgr
                 SlaveServerBase slvBase = m_ipcServer.GetSlave(SlaveType.SlaveMgr);
                 if (slvBase != null)
                 {
-                    slvBase.SendAnalog(21633, 2057);
+                    slvBase.SendAnalog((int)Analog.TraceFlag, 2057);
                 }
             }
             catch (Exception e1)
