@@ -18,7 +18,7 @@ namespace Crestron.UtsSlaveMgr
         /// Seconds left before calibration is abandoned. It is reset to 30 on start and on each new
         /// target, and counts down once per second.
         /// </summary>
-        private int m_iCalibTimeoutTick = 30;
+        private int m_iCalibTimeoutTick = CalibDef.Timeout_Calib;
         /// <summary>
         /// Guards state shared between the UI thread and both timers, whose Elapsed events run on
         /// thread-pool threads.
@@ -28,7 +28,7 @@ namespace Crestron.UtsSlaveMgr
         /// Gap in pixels between the centre square and each arm. It drops from 200 by 10 per
         /// animation tick, which makes the target shrink.
         /// </summary>
-        private int m_space = 200;
+        private int m_space = CalibDef.Max_Space;
         /// <summary>
         /// A value of -1 in either coordinate means no target is drawn.
         /// </summary>
@@ -108,11 +108,11 @@ namespace Crestron.UtsSlaveMgr
         {
             // From a gap of 200 in steps of 10, the animation stops after 20 ticks with the gap at
             // 10.
-            m_animateTimer = new System.Timers.Timer(7);
+            m_animateTimer = new System.Timers.Timer(CalibDef.Timer_Animate);
             m_animateTimer.AutoReset = true;
             m_animateTimer.Elapsed += new System.Timers.ElapsedEventHandler(OnAnimateTimer);
 
-            m_calibTimeoutTimer = new System.Timers.Timer(1000);
+            m_calibTimeoutTimer = new System.Timers.Timer(CalibDef.Timeout_Calib_Tick);
             m_calibTimeoutTimer.AutoReset = true;
             m_calibTimeoutTimer.Elapsed += new System.Timers.ElapsedEventHandler(OnCalibTimeoutTimer);
 
@@ -122,7 +122,7 @@ namespace Crestron.UtsSlaveMgr
             m_strFormat = new StringFormat();
             m_strFormat.LineAlignment = StringAlignment.Center;
             m_strFormat.Alignment = StringAlignment.Center;
-            m_iCalibStat = 1;
+            m_iCalibStat = CalibDef.Calib_Stat_In_Progress;
         }
 
         /// <summary>
@@ -135,9 +135,9 @@ namespace Crestron.UtsSlaveMgr
             {
                 lock (m_objSync)
                 {
-                    if (m_iCalibStat == 2)
+                    if (m_iCalibStat == CalibDef.Calib_Stat_Error)
                     {
-                        m_iCalibStat = 0;
+                        m_iCalibStat = CalibDef.Calib_Stat_Idle;
                         PostCalibCleanup();
                         OnCalibComplete();
                     }
@@ -178,8 +178,8 @@ namespace Crestron.UtsSlaveMgr
             {
                 lock (m_objSync)
                 {
-                    m_iCalibStat = 1;
-                    m_iCalibTimeoutTick = 30;
+                    m_iCalibStat = CalibDef.Calib_Stat_In_Progress;
+                    m_iCalibTimeoutTick = CalibDef.Timeout_Calib;
                     m_calibTimeoutTimer.Stop();
                     m_calibTimeoutTimer.Start();
                 }
@@ -215,7 +215,7 @@ namespace Crestron.UtsSlaveMgr
                 lock (m_objSync)
                 {
                     PostCalibCleanup();
-                    m_iCalibStat = 0;
+                    m_iCalibStat = CalibDef.Calib_Stat_Idle;
                     OnCalibComplete();
                 }
             }
@@ -236,7 +236,7 @@ namespace Crestron.UtsSlaveMgr
                 {
                     m_tsvServer.SendDigital(TSVBooleanSignal.TPCALIBBEGIN, 0);                    
                     PostCalibCleanup();
-                    m_iCalibStat = 0;
+                    m_iCalibStat = CalibDef.Calib_Stat_Idle;
                     OnCalibComplete();
                 } 
             }
@@ -269,15 +269,15 @@ namespace Crestron.UtsSlaveMgr
             {
                 lock (m_objSync)
                 {
-                    if (m_iCalibStat != 1)
+                    if (m_iCalibStat != CalibDef.Calib_Stat_In_Progress)
                         return;
                     
                     m_iTargetX = x;
                     m_iTargetY = y;
-                    m_space = 200;
+                    m_space = CalibDef.Max_Space;
                     m_animateTimer.Stop();
                     m_animateTimer.Start();
-                    m_iCalibTimeoutTick = 30;
+                    m_iCalibTimeoutTick = CalibDef.Timeout_Calib;
                     m_calibTimeoutTimer.Stop();
                     m_calibTimeoutTimer.Start();
                 }
@@ -307,7 +307,7 @@ namespace Crestron.UtsSlaveMgr
                         m_calibTimeoutTimer.Stop();
                         m_tsvServer.SendDigital(TSVBooleanSignal.TPCALIBBEGIN, 0);                        
                         PostCalibCleanup();
-                        m_iCalibStat = 0;
+                        m_iCalibStat = CalibDef.Calib_Stat_Idle;
                         OnCalibComplete();
                     }
                     else
@@ -345,9 +345,8 @@ namespace Crestron.UtsSlaveMgr
                         rt = new Rectangle(m_iTargetX - 3 - 14 - 40 - m_space,
                             m_iTargetY - 3 - 14 - 40 - m_space, 115 + m_space * 2, 115 + m_space * 2);
                         // Stops once the next step would reach 0, so the gap never goes below 10.
-                        int iSpace = m_space - 10;
-                        if (iSpace > 0)
-                            m_space -= 10;
+                        if (m_space - CalibDef.Animate_Speed > 0)
+                            m_space -= CalibDef.Animate_Speed;
                         else
                             m_animateTimer.Stop();
                     }
@@ -404,17 +403,16 @@ namespace Crestron.UtsSlaveMgr
         {
             // The countdown text is refreshed each second by the timeout timer's partial
             // invalidate.
-            if (m_iCalibStat == 1)
+            if (m_iCalibStat == CalibDef.Calib_Stat_In_Progress)
             {
-                string strMsg = string.Format("Please firmly touch the center of each target as it appears.\r\n" +
-                    "Timeout in {0} seconds or press ESC to abort", m_iCalibTimeoutTick);
+                string strMsg = string.Format(CalibDef.Calib_Msg_In_Progress, m_iCalibTimeoutTick);
                 g.DrawString(strMsg, m_font, m_brushHash, this.Width / 2, this.Height / 2, m_strFormat);
                 return;
             }
 
-            if (m_iCalibStat == 2)
+            if (m_iCalibStat == CalibDef.Calib_Stat_Error)
             {
-                g.DrawString("Calibration Failed. \r\nPress anywhere on the screen to exit.",
+                g.DrawString(CalibDef.Calib_Msg_Error,
                     m_font, m_brushHash, this.Width / 2, this.Height / 2, m_strFormat);
             }
         }
@@ -477,7 +475,7 @@ namespace Crestron.UtsSlaveMgr
                 {
                     m_iTargetX = -1;
                     m_iTargetY = -1;
-                    m_iCalibStat = 2;
+                    m_iCalibStat = CalibDef.Calib_Stat_Error;
                     m_calibTimeoutTimer.Stop();
                 }
                 this.Invalidate();
