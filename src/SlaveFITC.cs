@@ -72,7 +72,7 @@ namespace Crestron.UtsSlaveMgr
             }
             catch (Exception e)
             {
-                DbgTrace.TraceError("Exception on SlaveFITC Dispose, err={0}", e.Message.ToString());
+                DbgTrace.TraceError("Exception on SlaveFITC Dispose, err={0}", e.Message);
             }
         }
 
@@ -363,7 +363,6 @@ namespace Crestron.UtsSlaveMgr
 
         public bool IniWriteValue(string Section, string Key, string value, string path)
         {
-            StringBuilder temp = new StringBuilder(255);
             return PInvoke.WritePrivateProfileString(Section, Key, value, path);
         }
 
@@ -426,7 +425,6 @@ namespace Crestron.UtsSlaveMgr
             this.SetFITCSetting("NUMBERofFITC", "0");
             bool result = false;
 
-            m_FITCDetails = null;
             m_FITCDetails = new FITCUtil();
             m_FITCDetails.DeviceTypeVersion = this.FITCDeviceTypeVersionString();
             m_FITCDetails.FirmwareVersion = this.FirmwareVersionString();
