@@ -198,7 +198,6 @@ namespace Crestron.UtsSlaveMgr
 
 		public override void SendSerial(int iJoin, string str)
 		{
-			Serial sigSerial = (Serial)iJoin;
 		}
 
 		private void StartVolRamping(bool bIncr)
@@ -370,7 +369,6 @@ namespace Crestron.UtsSlaveMgr
 			{
 				foreach (Conversation c in m_LyncClient.ConversationManager.Conversations)
 				{
-					ConversationState cS = c.State;
 					IDictionary<ModalityTypes, Modality> dictionary = c.Modalities;
 					Modality avModality = dictionary[ModalityTypes.AudioVideo];
 
@@ -403,7 +401,6 @@ namespace Crestron.UtsSlaveMgr
 				{
 					foreach (Conversation c in m_LyncClient.ConversationManager.Conversations)
 					{
-						ConversationState cS = c.State;
 						IDictionary<ModalityTypes, Modality> dictionary = c.Modalities;
 						Modality avModality = dictionary[ModalityTypes.AudioVideo];
 
@@ -683,7 +680,7 @@ namespace Crestron.UtsSlaveMgr
 					vidChannel.StateChanged += new EventHandler<ChannelStateChangedEventArgs>(VideoChannel_StateChanged);
 					// The initial value uses the same send/sendreceive rule as
 					// VideoChannel_StateChanged.
-					m_LyncData.AVOutgoingVideoOn = ((vidChannel.State == ChannelState.Send) || (vidChannel.State == ChannelState.SendReceive)) ? true : false;
+					m_LyncData.AVOutgoingVideoOn = ((vidChannel.State == ChannelState.Send) || (vidChannel.State == ChannelState.SendReceive));
 				}
 
 				m_LyncData.AVModalityState = avMod.State;
@@ -949,7 +946,7 @@ namespace Crestron.UtsSlaveMgr
 		{
 			try
 			{
-				m_LyncData.AVOutgoingVideoOn = ((e.NewState == ChannelState.Send) || (e.NewState == ChannelState.SendReceive)) ? true : false;
+				m_LyncData.AVOutgoingVideoOn = ((e.NewState == ChannelState.Send) || (e.NewState == ChannelState.SendReceive));
 			}
 			catch (Exception ex)
 			{
