@@ -24,16 +24,9 @@ namespace Crestron.UtsSlaveMgr
         public override bool Equals(object obj)
         {
             JoinNode obj2 = obj as JoinNode;
-            if ((obj2 == null)) { return false; }
+            if (obj2 == null) { return false; }
 
-            if (((obj2.JoinNum == this.JoinNum) && (obj2.SlotNum == this.SlotNum)) && (obj2.Type == this.Type))
-            {
-                return true;
-            }
-            else
-            {
-                return false;
-            }
+            return (obj2.JoinNum == this.JoinNum) && (obj2.SlotNum == this.SlotNum) && (obj2.Type == this.Type);
         }
 
         /// <summary>
@@ -42,8 +35,7 @@ namespace Crestron.UtsSlaveMgr
         /// </summary>
         public override int GetHashCode()
         {
-            int base_num = JoinNum;
-            return (base_num.GetHashCode() + SlotNum.GetHashCode() + Type.GetHashCode());
+            return (JoinNum.GetHashCode() + SlotNum.GetHashCode() + Type.GetHashCode());
         }
     }
 
