@@ -80,8 +80,9 @@ namespace UtsSlaveMgr.Tests
             // Every poll checks the user again; the presence handler stays attached once.
             SlaveServerBase lync = m_app.Ipc.GetSlave(SlaveType.Lync);
             var self = (Microsoft.Lync.Model.Self)lync.GetType().GetField("m_Self", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(lync);
-            var handler = (Delegate)typeof(Microsoft.Lync.Model.Contact).GetField("ContactInformationChanged", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(self.Contact);
-            Assert.Single(handler.GetInvocationList());
+            FieldInfo handler = typeof(Microsoft.Lync.Model.Contact).GetField("ContactInformationChanged", BindingFlags.Instance | BindingFlags.NonPublic);
+            // A poll may be between detaching and attaching it just now.
+            Assert.True(SpinWait.SpinUntil(() => ((Delegate)handler.GetValue(self.Contact))?.GetInvocationList().Length == 1, 5000), "presence handler not attached once");
         }
 
         [Fact]
@@ -112,8 +113,13 @@ namespace UtsSlaveMgr.Tests
             StartClient("Ann Tie", "Available", "Review");
             m_app.Fw.Expect("serial from Lync(49) join=17905 text=\"Ann Tie\"", Poll);
             Form[] windows = null;
-            Assert.True(SpinWait.SpinUntil(() => (windows = Application.OpenForms.Cast<Form>()
-                .Where(f => f.Text == "Console Screen Container" || f.GetType().Name == "CommunicatorMainWindowClass").ToArray()).Length == 2, 5000), "windows not shown");
+            // The forms are listed on the UI thread, which may be opening them meanwhile.
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                m_app.OnUi(() => windows = Application.OpenForms.Cast<Form>()
+                    .Where(f => f.Text == "Console Screen Container" || f.GetType().Name == "CommunicatorMainWindowClass").ToArray());
+                return windows.Length == 2;
+            }, 5000), "windows not shown");
 
             m_app.Fw.Analog(SlaveType.SlaveMgr, 21633, 0x0100);
             Assert.True(SpinWait.SpinUntil(() => windows.All(w => !w.Visible), 5000), "windows not hidden");
