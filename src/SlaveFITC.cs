@@ -282,10 +282,10 @@ namespace Crestron.UtsSlaveMgr
             ConnectToFITC(strHost, iPort);
         }
 
-        private void m_client_SocketEvent(object arg1, SocketEventArgs arg2)
+        private void m_client_SocketEvent(object sender, SocketEventArgs args)
         {
             
-            switch(arg2.SocketEventType)
+            switch(args.SocketEventType)
             {
                 // Only the end of the client's own reconnect attempts moves on to the next server;
                 // other socket events are ignored here.
