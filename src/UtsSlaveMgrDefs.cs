@@ -7,7 +7,7 @@ namespace Crestron.UtsSlaveMgr {
     /// Digital joins the calibration window sends to the touch panel.
     /// </summary>
     public static class TSVBooleanSignal {
-        public const int TPCALIBBEGIN = 17222;   // raised by RequestCalibration to start calibration
+        public const int TPCALIBBEGIN = (int)Digital.System_Touch_Cal;   // raised by RequestCalibration to start calibration
     }
 
     /// <summary>
